@@ -2,7 +2,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExternalService;
 using static Autodesk.Revit.DB.ExternalService.ExternalServices;
 using Autodesk.Revit.DB.Structure;
-using RebarSplice.ConnectedStirrupsTransformation;
 using RebarSplice.Utils;
 using System;
 using System.Collections.Generic;

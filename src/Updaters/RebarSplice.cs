@@ -1,8 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExternalService;
 using Autodesk.Revit.DB.Structure;
-using Autodesk.Revit.UI;
-using RebarSplice.ConnectedStirrupsTransformation;
 using RebarSplice.Updaters;
 using RebarSplice.Utils;
 

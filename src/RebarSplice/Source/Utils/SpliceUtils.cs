@@ -1,7 +1,5 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
-using Autodesk.Revit.DB.Structure.StructuralSections;
-using Color = Autodesk.Revit.DB.Color;
 using RebarSplice.Updaters;
 using ReinforcementUtilities;
 using System.Linq;

@@ -2101,7 +2101,7 @@ namespace RebarSplice.Utils
         /// <param name="barEnd">End of the bar where the the target splice is connected.</param>
         /// <param name="newShift">Shift type to be assigned to the splice connection of barEnd in barInChain</param>
         /// <param name="spliceChain">Chain of splices where barInChain is in. First is obtained by starting by the start.</param>
-        internal static void changeShiftForBarInChain(Rebar barInChain, int barEnd, RebarSpliceShiftOption newShift, IList<ElementId> spliceChain)
+        internal static void changeShiftForBarInChain(Rebar barInChain, int barEnd, RebarSpliceShiftOption newShift, IList<ElementId> spliceChain = null)
         {
             Document doc = barInChain.Document;
 
