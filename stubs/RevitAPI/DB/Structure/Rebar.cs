@@ -333,5 +333,15 @@ namespace Autodesk.Revit.DB.Structure
             BarsOnNormalSide = barsOnNormalSide;
             m_rebar.Document.RecordChange(m_rebar.Id, BuiltInParameter.REBAR_ELEM_LAYOUT_RULE);
         }
+
+        /// <summary>
+        /// Host side: lays the set out as a single bar, a change of the layout parameter.
+        /// </summary>
+        public void SetLayoutAsSingle()
+        {
+            m_rebar.LayoutRule = RebarLayoutRule.Single;
+            m_rebar.NumberOfBarPositions = 1;
+            m_rebar.Document.RecordChange(m_rebar.Id, BuiltInParameter.REBAR_ELEM_LAYOUT_RULE);
+        }
     }
 }
