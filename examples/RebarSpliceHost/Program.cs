@@ -76,7 +76,7 @@ PrintBars(chain);
 transaction.Start();
 RebarSpliceTypeUtils.SetShiftOption(document, spliceType.Id, RebarSpliceShiftOption.ShiftBars);
 transaction.Commit();
-Console.WriteLine("\nAfter the shift option changed to ShiftBars (the shift updater ran):");
+Console.WriteLine("\nAfter the commit of the shift option change to ShiftBars, which hands the splice type to the shift updater:");
 PrintBars(chain);
 
 // The layout updater: the last bar's plane is dragged one bar diameter along the path, then both bars get a new layout.
@@ -90,7 +90,7 @@ second.GetShapeDrivenAccessor().SetLayoutAsFixedNumber(4, 1.5, true, true, true)
 Console.WriteLine("\nBefore the layout change is committed:");
 PrintBars(chain);
 transaction.Commit();
-Console.WriteLine("After the layout change was committed (the layout updater ran):");
+Console.WriteLine("After the commit, which hands both bars to the layout updater:");
 PrintBars(chain);
 
 Console.WriteLine($"\nOnShutdown: {addIn.OnShutdown(application)}");

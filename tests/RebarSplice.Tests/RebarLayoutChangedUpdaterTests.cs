@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Xunit;
@@ -15,6 +16,7 @@ namespace RebarSplice.Tests
             IList<ElementId> chain = model.Splice(model.NewBar(0, 10), 3, 7);
             Rebar first = model.Bar(chain[1]);
             Rebar second = model.Bar(chain[2]);
+            RemoveExtentConstraint(first);
 
             model.InTransaction(() =>
             {
@@ -44,6 +46,7 @@ namespace RebarSplice.Tests
             IList<ElementId> chain = model.Splice(model.NewBar(0, 10), 3, 7);
             Rebar first = model.Bar(chain[1]);
             Rebar second = model.Bar(chain[2]);
+            RemoveExtentConstraint(first);
             string before = null;
 
             model.InTransaction(() =>
@@ -56,7 +59,7 @@ namespace RebarSplice.Tests
                 {
                     first.GetShapeDrivenAccessor().SetLayoutAsSingle();
                 }
-                else if (pair != "only one bar changed")
+                else
                 {
                     first.GetShapeDrivenAccessor().SetLayoutAsFixedNumber(4, 1.5, true, true, true);
                 }
@@ -64,7 +67,7 @@ namespace RebarSplice.Tests
                 {
                     second.GetShapeDrivenAccessor().SetLayoutAsSingle();
                 }
-                else
+                else if (pair != "only one bar changed")
                 {
                     second.GetShapeDrivenAccessor().SetLayoutAsFixedNumber(4, 1.5, true, true, true);
                 }
@@ -72,6 +75,12 @@ namespace RebarSplice.Tests
             });
 
             Assert.Equal(before, model.Snapshot());
+        }
+
+        private static void RemoveExtentConstraint(Rebar bar)
+        {
+            RebarConstraintsManager manager = bar.GetRebarConstraintsManager();
+            manager.RemovePreferredConstraintFromHandle(manager.GetAllHandles().First(h => h.GetHandleType() == RebarHandleType.OutOfPlaneExtent));
         }
     }
 }

@@ -24,34 +24,25 @@ namespace RebarSplice.Tests
             Assert.Equal(new[] { 6.5, 10.0 }, RevitModel.Span(model.Bar(chain[2])));
         }
 
-        [Fact]
-        public void TransformLapPosition_ARotationConstrainsTheConstrainedBarsEndToTheRotatedSplicePlane()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void TransformLapPosition_ARotationConstrainsTheEndNotConstrainedToTheOtherBarToTheRotatedSplicePlane(bool swapped)
         {
             using var model = new RevitModel();
             IList<ElementId> chain = model.Splice(model.NewBar(0, 10), 3, 7);
+            Transform rotation = Transform.CreateRotationAtPoint(XYZ.BasisZ, Math.PI / 2, new XYZ(7, 0, 0));
 
-            bool moved = model.Server.TransformLapPosition(model.Document, chain[1], 1, chain[2], 0,
-                Transform.CreateRotationAtPoint(XYZ.BasisZ, Math.PI / 2, new XYZ(7, 0, 0)));
+            bool moved = swapped
+                ? model.Server.TransformLapPosition(model.Document, chain[2], 0, chain[1], 1, rotation)
+                : model.Server.TransformLapPosition(model.Document, chain[1], 1, chain[2], 0, rotation);
 
             Assert.True(moved);
             RebarConstraint endConstraint = RevitModel.Constraint(model.Bar(chain[2]), RebarHandleType.StartOfBar);
             var plane = (Plane)endConstraint.GetSurfaceForConstraintToSurface();
             Assert.True(plane.Normal.IsAlmostEqualTo(XYZ.BasisY));
             Assert.True(plane.Origin.IsAlmostEqualTo(new XYZ(6.5, 0, 0)));
-            Assert.Equal(new[] { 2.5, 7.5 }, RevitModel.Span(model.Bar(chain[1])));
-        }
-
-        [Fact]
-        public void TransformLapPosition_WithSourceAndTargetSwappedMovesTheEndThatIsNotConstrainedToTheOtherBar()
-        {
-            using var model = new RevitModel();
-            IList<ElementId> chain = model.Splice(model.NewBar(0, 10), 3, 7);
-
-            bool moved = model.Server.TransformLapPosition(model.Document, chain[2], 0, chain[1], 1,
-                Transform.CreateTranslation(new XYZ(0.5, 0, 0)));
-
-            Assert.True(moved);
-            Assert.Equal(new[] { 7.0, 10.0 }, RevitModel.Span(model.Bar(chain[2])));
+            Assert.Equal(chain[2], RevitModel.Constraint(model.Bar(chain[1]), RebarHandleType.EndOfBar).GetTargetElement().Id);
             Assert.Equal(new[] { 2.5, 7.5 }, RevitModel.Span(model.Bar(chain[1])));
         }
     }

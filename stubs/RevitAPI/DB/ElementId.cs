@@ -13,7 +13,7 @@ namespace Autodesk.Revit.DB
         {
         }
 
-        public long Value { get; }
+        internal long Value { get; }
 
         public static ElementId InvalidElementId => new ElementId(-1);
 

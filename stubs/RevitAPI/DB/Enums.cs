@@ -10,7 +10,7 @@ namespace Autodesk.Revit.DB
     public enum BuiltInCategory
     {
         INVALID = -1,
-        OST_RebarSplice = -2009031,
+        OST_RebarSplice,
     }
 
     public enum ChangePriority
