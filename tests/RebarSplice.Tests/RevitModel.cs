@@ -68,20 +68,20 @@ namespace RebarSplice.Tests
         }
 
         /// <summary>
-        /// Splices the bar through the server with MiddleOfGap laps at the given x, normal (1, 0, 0).
+        /// Splices the bar through the server with laps at the given x, normal (1, 0, 0).
         /// </summary>
-        public IList<ElementId> Splice(Rebar bar, ElementId spliceTypeId, params double[] lapsX)
+        public IList<ElementId> Splice(Rebar bar, ElementId spliceTypeId, RebarSplicePosition position, params double[] lapsX)
         {
             IList<ElementId> ids = null;
             InTransaction(() => ids = Server.SpliceRebar(Document, bar.Id,
-                new RebarSpliceOptions(Document, spliceTypeId, RebarSplicePosition.MiddleOfGap),
+                new RebarSpliceOptions(Document, spliceTypeId, position),
                 lapsX.Select(x => new RebarSpliceGeometry(new XYZ(x, 0, 0), XYZ.BasisX)).ToList()));
             return ids;
         }
 
         public IList<ElementId> Splice(Rebar bar, params double[] lapsX)
         {
-            return Splice(bar, SpliceType.Id, lapsX);
+            return Splice(bar, SpliceType.Id, RebarSplicePosition.MiddleOfGap, lapsX);
         }
 
         public Rebar Bar(ElementId id)

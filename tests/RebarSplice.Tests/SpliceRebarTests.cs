@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using RebarSplice.Utils;
@@ -34,19 +33,19 @@ namespace RebarSplice.Tests
 
         [Theory]
         [InlineData(RebarSplicePosition.MiddleOfGap, 3.5, 2.5)]
-        [InlineData(RebarSplicePosition.BeginOfGap, 3.0, 2.0)]
-        [InlineData(RebarSplicePosition.EndOfGap, 4.0, 3.0)]
-        public void ComputeSplitCurves_PlacesTheLapAsTheSplicePositionSays(RebarSplicePosition position, double firstEnd, double secondStart)
+        [InlineData(RebarSplicePosition.BeginOfGap, 4.0, 3.0)]
+        [InlineData(RebarSplicePosition.EndOfGap, 3.0, 2.0)]
+        public void SpliceRebar_PlacesTheLapAsTheSplicePositionSaysAndTheSecondBarsStartOnItsConstraintPlane(RebarSplicePosition position,
+            double firstEnd, double secondStart)
         {
             using var model = new RevitModel();
-            Rebar bar = model.NewBar(0, 10);
 
-            bool split = SpliceUtils.ComputeSplitCurves(bar, new RebarSpliceOptions(model.Document, model.SpliceType.Id, position),
-                new XYZ(3, 0, 0), out IList<Curve> first, out IList<Curve> second);
+            IList<ElementId> ids = model.Splice(model.NewBar(0, 10), model.SpliceType.Id, position, 3);
 
-            Assert.True(split);
-            Assert.Equal(new[] { 0, firstEnd }, new[] { first[0].GetEndPoint(0).X, first.Last().GetEndPoint(1).X });
-            Assert.Equal(new[] { secondStart, 10 }, new[] { second[0].GetEndPoint(0).X, second.Last().GetEndPoint(1).X });
+            Assert.Equal(new[] { 0, firstEnd }, RevitModel.Span(model.Bar(ids[0])));
+            Assert.Equal(new[] { secondStart, 10 }, RevitModel.Span(model.Bar(ids[1])));
+            var plane = (Plane)RevitModel.Constraint(model.Bar(ids[1]), RebarHandleType.StartOfBar).GetSurfaceForConstraintToSurface();
+            Assert.Equal(0, (new XYZ(secondStart, 0, 0) - plane.Origin).DotProduct(plane.Normal), 9);
         }
 
         [Fact]

@@ -25,12 +25,15 @@ namespace RebarSplice.Tests
         }
 
         [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void TransformLapPosition_ARotationConstrainsTheEndNotConstrainedToTheOtherBarToTheRotatedSplicePlane(bool swapped)
+        [InlineData(false, RebarSplicePosition.MiddleOfGap, 6.5)]
+        [InlineData(true, RebarSplicePosition.MiddleOfGap, 6.5)]
+        [InlineData(false, RebarSplicePosition.EndOfGap, 6.0)]
+        public void TransformLapPosition_ARotationConstrainsTheEndNotConstrainedToTheOtherBarToTheRotatedSplicePlane(bool swapped,
+            RebarSplicePosition position, double planeX)
         {
             using var model = new RevitModel();
-            IList<ElementId> chain = model.Splice(model.NewBar(0, 10), 3, 7);
+            IList<ElementId> chain = model.Splice(model.NewBar(0, 10), model.SpliceType.Id, position, 3, 7);
+            double[] spliceBarSpan = RevitModel.Span(model.Bar(chain[1]));
             Transform rotation = Transform.CreateRotationAtPoint(XYZ.BasisZ, Math.PI / 2, new XYZ(7, 0, 0));
 
             bool moved = swapped
@@ -41,9 +44,9 @@ namespace RebarSplice.Tests
             RebarConstraint endConstraint = RevitModel.Constraint(model.Bar(chain[2]), RebarHandleType.StartOfBar);
             var plane = (Plane)endConstraint.GetSurfaceForConstraintToSurface();
             Assert.True(plane.Normal.IsAlmostEqualTo(XYZ.BasisY));
-            Assert.True(plane.Origin.IsAlmostEqualTo(new XYZ(6.5, 0, 0)));
+            Assert.True(plane.Origin.IsAlmostEqualTo(new XYZ(planeX, 0, 0)));
             Assert.Equal(chain[2], RevitModel.Constraint(model.Bar(chain[1]), RebarHandleType.EndOfBar).GetTargetElement().Id);
-            Assert.Equal(new[] { 2.5, 7.5 }, RevitModel.Span(model.Bar(chain[1])));
+            Assert.Equal(spliceBarSpan, RevitModel.Span(model.Bar(chain[1])));
         }
     }
 }

@@ -375,11 +375,11 @@ namespace RebarSplice.Utils
                     curveToDivideEnd = pointOnCurveClosest + (gap / 2) * ((totalCurves[indexCurveToDivide] as Line).Direction);
                     curveToDivideStart = pointOnCurveClosest - (gap / 2) * ((totalCurves[indexCurveToDivide] as Line).Direction);
                     break;
-                case RebarSplicePosition.BeginOfGap:
+                case RebarSplicePosition.EndOfGap:
                     curveToDivideEnd = pointOnCurveClosest;
                     curveToDivideStart = pointOnCurveClosest - gap * ((totalCurves[indexCurveToDivide] as Line).Direction);
                     break;
-                case RebarSplicePosition.EndOfGap:
+                case RebarSplicePosition.BeginOfGap:
                     curveToDivideEnd = pointOnCurveClosest + gap * ((totalCurves[indexCurveToDivide] as Line).Direction);
                     curveToDivideStart = pointOnCurveClosest;
                     break;

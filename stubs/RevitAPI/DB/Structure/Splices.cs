@@ -71,12 +71,17 @@ namespace Autodesk.Revit.DB.Structure
         }
 
         /// <summary>
-        /// Origin halfway between the two spliced end points, normal along this bar's end segment.
+        /// Normal along this bar's end segment; origin on the splice plane: halfway between the two spliced end points for
+        /// MiddleOfGap, the spliced end that is a bar's start (end 0, the start of the lap) for BeginOfGap, and the spliced end
+        /// that is a bar's end (end 1, the end of the lap) for EndOfGap.
         /// </summary>
         public RebarSpliceGeometry GetRebarSpliceGeometry()
         {
             var connected = (Rebar)m_sourceRebar.Document.GetElement(ConnectedRebarId);
-            XYZ origin = (m_sourceRebar.GetEndPoint(SourceRebarEnd) + connected.GetEndPoint(ConnectedRebarEnd)) / 2;
+            XYZ sourceEnd = m_sourceRebar.GetEndPoint(SourceRebarEnd);
+            XYZ connectedEnd = connected.GetEndPoint(ConnectedRebarEnd);
+            XYZ origin = SplicePosition == RebarSplicePosition.MiddleOfGap ? (sourceEnd + connectedEnd) / 2
+                : (SplicePosition == RebarSplicePosition.BeginOfGap) == (SourceRebarEnd == 0) ? sourceEnd : connectedEnd;
             return new RebarSpliceGeometry(origin, m_sourceRebar.GetEndDirection(SourceRebarEnd));
         }
     }
