@@ -63,13 +63,11 @@ transaction.Commit();
 Console.WriteLine($"\nTransformLapPosition by 90 degrees about Z through {lapMiddle}: {moved}");
 PrintBars(chain);
 
-// UpdateShiftedBarInSplice: the splice type is still NoShiftBars.
-Console.WriteLine("\nBefore UpdateShiftedBarInSplice:");
-PrintBars(chain);
+// UpdateShiftedBarInSplice: the splice type is still NoShiftBars; the bars before it are printed above.
 transaction.Start();
 server.UpdateShiftedBarInSplice(document, chain[0], 1);
 transaction.Commit();
-Console.WriteLine("After UpdateShiftedBarInSplice:");
+Console.WriteLine("\nAfter UpdateShiftedBarInSplice:");
 PrintBars(chain);
 
 // The shift updater: the splice type's shift option changes to ShiftBars.

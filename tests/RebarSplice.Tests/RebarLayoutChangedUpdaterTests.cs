@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Xunit;
@@ -79,8 +78,7 @@ namespace RebarSplice.Tests
 
         private static void RemoveExtentConstraint(Rebar bar)
         {
-            RebarConstraintsManager manager = bar.GetRebarConstraintsManager();
-            manager.RemovePreferredConstraintFromHandle(manager.GetAllHandles().First(h => h.GetHandleType() == RebarHandleType.OutOfPlaneExtent));
+            bar.GetRebarConstraintsManager().RemovePreferredConstraintFromHandle(RevitModel.Handle(bar, RebarHandleType.OutOfPlaneExtent));
         }
     }
 }

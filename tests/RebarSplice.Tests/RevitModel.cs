@@ -108,15 +108,19 @@ namespace RebarSplice.Tests
             return new[] { curves[0].GetEndPoint(0).X, curves[curves.Count - 1].GetEndPoint(1).X };
         }
 
+        public static RebarConstrainedHandle Handle(Rebar bar, RebarHandleType handleType)
+        {
+            return bar.GetRebarConstraintsManager().GetAllHandles().First(h => h.GetHandleType() == handleType);
+        }
+
         public static RebarConstraint Constraint(Rebar bar, RebarHandleType handleType)
         {
-            RebarConstraintsManager manager = bar.GetRebarConstraintsManager();
-            return manager.GetCurrentConstraintOnHandle(manager.GetAllHandles().First(h => h.GetHandleType() == handleType));
+            return bar.GetRebarConstraintsManager().GetCurrentConstraintOnHandle(Handle(bar, handleType));
         }
 
         public static void MoveHandle(Rebar bar, RebarHandleType handleType, XYZ vector)
         {
-            bar.GetRebarConstraintsManager().GetAllHandles().First(h => h.GetHandleType() == handleType).Move(vector);
+            Handle(bar, handleType).Move(vector);
         }
 
         /// <summary>

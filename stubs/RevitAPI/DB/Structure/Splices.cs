@@ -80,8 +80,9 @@ namespace Autodesk.Revit.DB.Structure
             var connected = (Rebar)m_sourceRebar.Document.GetElement(ConnectedRebarId);
             XYZ sourceEnd = m_sourceRebar.GetEndPoint(SourceRebarEnd);
             XYZ connectedEnd = connected.GetEndPoint(ConnectedRebarEnd);
+            int endOnPlane = SplicePosition == RebarSplicePosition.BeginOfGap ? 0 : 1;
             XYZ origin = SplicePosition == RebarSplicePosition.MiddleOfGap ? (sourceEnd + connectedEnd) / 2
-                : (SplicePosition == RebarSplicePosition.BeginOfGap) == (SourceRebarEnd == 0) ? sourceEnd : connectedEnd;
+                : SourceRebarEnd == endOnPlane ? sourceEnd : connectedEnd;
             return new RebarSpliceGeometry(origin, m_sourceRebar.GetEndDirection(SourceRebarEnd));
         }
     }
