@@ -9,19 +9,23 @@ namespace RebarSplice.Tests
     [Collection("Revit")]
     public class TransformLapPositionTests
     {
-        [Fact]
-        public void TransformLapPosition_ATranslationMovesTheSourceBarsEndWithTheLap()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void TransformLapPosition_ATranslationMovesTheEndNotConstrainedToTheOtherBarWithTheLap(bool swapped)
         {
             using var model = new RevitModel();
             IList<ElementId> chain = model.Splice(model.NewBar(0, 10), 3, 7);
+            Transform translation = Transform.CreateTranslation(new XYZ(0.5, 0, 0));
 
             bool moved = false;
-            model.InTransaction(() => moved = model.Server.TransformLapPosition(model.Document, chain[1], 1, chain[2], 0,
-                Transform.CreateTranslation(new XYZ(0.5, 0, 0))));
+            model.InTransaction(() => moved = swapped
+                ? model.Server.TransformLapPosition(model.Document, chain[2], 0, chain[1], 1, translation)
+                : model.Server.TransformLapPosition(model.Document, chain[1], 1, chain[2], 0, translation));
 
             Assert.True(moved);
-            Assert.Equal(new[] { 2.5, 8.0 }, RevitModel.Span(model.Bar(chain[1])));
-            Assert.Equal(new[] { 6.5, 10.0 }, RevitModel.Span(model.Bar(chain[2])));
+            Assert.Equal(new[] { 2.5, 7.5 }, RevitModel.Span(model.Bar(chain[1])));
+            Assert.Equal(new[] { 7.0, 10.0 }, RevitModel.Span(model.Bar(chain[2])));
         }
 
         [Theory]

@@ -1856,7 +1856,7 @@ namespace RebarSplice.Utils
                 if (newIntersection == null) {
                     return false;
                 }
-                sourceHandle.Move(newIntersection - currentIntersection);
+                constrainedHandle.Move(newIntersection - currentIntersection);
                 doc.Regenerate();
                 return true;
             }
