@@ -84,6 +84,17 @@ namespace RebarSplice.Tests
             return Splice(bar, SpliceType.Id, RebarSplicePosition.MiddleOfGap, lapsX);
         }
 
+        /// <summary>
+        /// A new splice type that shifts bars, with the same lap length as the first.
+        /// </summary>
+        public RebarSpliceType NewShiftingSpliceType()
+        {
+            RebarSpliceType shiftingType = null;
+            InTransaction(() => shiftingType = RebarSpliceType.Create(Document, RebarSpliceShiftOption.ShiftBars, 0));
+            BarType.SetLapLength(shiftingType.Id, 1.0);
+            return shiftingType;
+        }
+
         public Rebar Bar(ElementId id)
         {
             return Document.GetElement(id) as Rebar;

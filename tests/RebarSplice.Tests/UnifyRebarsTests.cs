@@ -47,6 +47,25 @@ namespace RebarSplice.Tests
         }
 
         [Fact]
+        public void UnifyRebars_LeavesBothBarsOfAShiftBarsSpliceInTheChainWithTheSameFlag()
+        {
+            using var model = new RevitModel();
+            RebarSpliceType shiftingType = model.NewShiftingSpliceType();
+            IList<ElementId> shifted = model.Splice(model.NewBar(0, 12), shiftingType.Id, RebarSplicePosition.MiddleOfGap, 2);
+            IList<ElementId> chain = model.Splice(model.Bar(shifted[1]), 5, 7, 9);
+            Rebar first = model.Bar(shifted[0]);
+
+            ElementId unifiedId = model.Server.UnifyRebars(model.Document, chain[1], chain[2]);
+
+            Assert.Equal(first.GetRebarSplice(1).SpliceDirParallelToDistribPath, model.Bar(chain[0]).GetRebarSplice(0).SpliceDirParallelToDistribPath);
+
+            unifiedId = model.Server.UnifyRebars(model.Document, chain[0], unifiedId);
+
+            Assert.Equal(shifted[0], model.Bar(unifiedId).GetRebarSplice(0).ConnectedRebarId);
+            Assert.Equal(first.GetRebarSplice(1).SpliceDirParallelToDistribPath, model.Bar(unifiedId).GetRebarSplice(0).SpliceDirParallelToDistribPath);
+        }
+
+        [Fact]
         public void UnifyRebars_GivesAnInvalidIdAndChangesNothingForIdsThatAreNotBars()
         {
             using var model = new RevitModel();

@@ -50,9 +50,7 @@ namespace RebarSplice.Tests
         public void SpliceRebar_AlternatesANewLapWhenTheRestOfTheChainShiftsBars()
         {
             using var model = new RevitModel();
-            RebarSpliceType shiftingType = null;
-            model.InTransaction(() => shiftingType = RebarSpliceType.Create(model.Document, RebarSpliceShiftOption.ShiftBars, 0));
-            model.BarType.SetLapLength(shiftingType.Id, 1.0);
+            RebarSpliceType shiftingType = model.NewShiftingSpliceType();
             IList<ElementId> firstSplit = model.Splice(model.NewBar(0, 10), shiftingType.Id, RebarSplicePosition.MiddleOfGap, 3);
 
             IList<ElementId> secondSplit = model.Splice(model.Bar(firstSplit[1]), 7);

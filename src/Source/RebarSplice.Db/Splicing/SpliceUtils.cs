@@ -487,7 +487,8 @@ namespace RebarSplice.Utils
                     }
                 }
             }
-            ReinfUtilitiesWrapper.SetSpliceInfo(neighborRebar, newRebar.Id, neighborEnd, !barUp, sourceBarConnectedSplice.SpliceTypeId, 
+            ReinfUtilitiesWrapper.SetSpliceInfo(neighborRebar, newRebar.Id, neighborEnd, RebarSpliceTypeUtils.GetShiftOption(sourceRebar.Document,
+                sourceBarConnectedSplice.SpliceTypeId) == RebarSpliceShiftOption.ShiftBars ? barUp : !barUp, sourceBarConnectedSplice.SpliceTypeId, 
                 sourceBarConnectedSplice.SplicePosition);
             ReinfUtilitiesWrapper.SetSpliceInfo(newRebar, neighborRebar.Id, newBarEnd, barUp, sourceBarConnectedSplice.SpliceTypeId,
                 sourceBarConnectedSplice.SplicePosition);
@@ -1431,8 +1432,9 @@ namespace RebarSplice.Utils
                         ReinfUtilitiesWrapper.SetSpliceInfo(firstBar, secondBar.Id, connectingSplice.SourceRebarEnd, oopMovesUp,
                             connectingSplice.SpliceTypeId, connectingSplice.SplicePosition);
                         if (index + 1 != firstIndex) {
-                            ReinfUtilitiesWrapper.SetSpliceInfo(secondBar, firstBar.Id, connectingSplice.ConnectedRebarEnd, !oopMovesUp,
-                                connectingSplice.SpliceTypeId, connectingSplice.SplicePosition);
+                            ReinfUtilitiesWrapper.SetSpliceInfo(secondBar, firstBar.Id, connectingSplice.ConnectedRebarEnd,
+                                RebarSpliceTypeUtils.GetShiftOption(doc, connectingSplice.SpliceTypeId) == RebarSpliceShiftOption.ShiftBars ?
+                                    oopMovesUp : !oopMovesUp, connectingSplice.SpliceTypeId, connectingSplice.SplicePosition);
                         }
                     }
                 }
