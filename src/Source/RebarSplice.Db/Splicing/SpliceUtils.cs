@@ -487,9 +487,9 @@ namespace RebarSplice.Utils
                     }
                 }
             }
-            ReinfUtilitiesWrapper.SetSpliceInfo(neighborRebar, newRebar.Id, neighborEnd, RebarSpliceTypeUtils.GetShiftOption(sourceRebar.Document,
-                sourceBarConnectedSplice.SpliceTypeId) == RebarSpliceShiftOption.ShiftBars ? barUp : !barUp, sourceBarConnectedSplice.SpliceTypeId, 
-                sourceBarConnectedSplice.SplicePosition);
+            ReinfUtilitiesWrapper.SetSpliceInfo(neighborRebar, newRebar.Id, neighborEnd,
+                RebarSpliceTypeUtils.GetShiftOption(sourceRebar.Document, sourceBarConnectedSplice.SpliceTypeId) == RebarSpliceShiftOption.ShiftBars ?
+                    barUp : !barUp, sourceBarConnectedSplice.SpliceTypeId, sourceBarConnectedSplice.SplicePosition);
             ReinfUtilitiesWrapper.SetSpliceInfo(newRebar, neighborRebar.Id, newBarEnd, barUp, sourceBarConnectedSplice.SpliceTypeId,
                 sourceBarConnectedSplice.SplicePosition);
             ReinfUtilitiesWrapper.SetNullSpliceInfo(sourceRebar, sourceBarNeighborEnd);
