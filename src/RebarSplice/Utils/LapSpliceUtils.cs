@@ -260,7 +260,7 @@ namespace RebarSplice.Utils
 
         applyStaggerLength( doc, splittedRebar1.Id, splittedRebar2.Id );
 
-        SpliceUtils.replaceCOnstraintToSurfaceIfPossible( splittedRebar1, splittedRebar2 );
+        SpliceUtils.replaceConstraintToSurfaceIfPossible( splittedRebar1, splittedRebar2 );
 
        
         

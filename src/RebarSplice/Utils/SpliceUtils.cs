@@ -703,12 +703,10 @@ namespace RebarSplice.Utils
                 spliceOptions.SplicePosition);
 
             /* Fix splice relationship with neighbors. To do so, identify which part was connected to the original's bar neighbor */
-            ElementId secIdIter = originalToSplitInfo.m_barAtStart;
-            ElementId thidIter = originalToSplitInfo.m_barAtEnd;
-            fixSplicingToNeighbor(originalRebar, 0, rebarToSplit.Id == secIdIter ? rebarToSplit : secondRebar, originalToSplitInfo.m_barEndAtStart,
-                rebarToSplit.Id == secIdIter ? originalOOPMovesUp : secondOOPMovesUp);
-            fixSplicingToNeighbor(originalRebar, 1, secondRebar.Id == thidIter ? secondRebar : rebarToSplit, originalToSplitInfo.m_barEndAtEnd,
-                secondRebar.Id == thidIter ? secondOOPMovesUp : originalOOPMovesUp);
+            fixSplicingToNeighbor(originalRebar, 0, rebarToSplit.Id == originalToSplitInfo.m_barAtStart ? rebarToSplit : secondRebar, originalToSplitInfo.m_barEndAtStart,
+                rebarToSplit.Id == originalToSplitInfo.m_barAtStart ? originalOOPMovesUp : secondOOPMovesUp);
+            fixSplicingToNeighbor(originalRebar, 1, secondRebar.Id == originalToSplitInfo.m_barAtEnd ? secondRebar : rebarToSplit, originalToSplitInfo.m_barEndAtEnd,
+                secondRebar.Id == originalToSplitInfo.m_barAtEnd ? secondOOPMovesUp : originalOOPMovesUp);
 
             /* Fix the splices of the original chain at the second part in this new chain */
             spliceChain = generateChainOfSplices(secondRebar);
@@ -1890,7 +1888,7 @@ namespace RebarSplice.Utils
             }
             constrainedCstManager.SetPreferredConstraint(RebarConstraint.CreateConstraintToSurface(constrainedHandle, newEndPlane));
             doc.Regenerate();
-            replaceCOnstraintToSurfaceIfPossible(spliceBar, constrainedBar);
+            replaceConstraintToSurfaceIfPossible(spliceBar, constrainedBar);
             return true;
         }
 
@@ -1977,7 +1975,7 @@ namespace RebarSplice.Utils
         /// </summary>
         /// <param name="firstRebar">Rebar to process (first bar in PC).</param>
         /// <param name="secondRebar">Neighbor rebar in chain.</param>
-        internal static void replaceCOnstraintToSurfaceIfPossible(Rebar firstRebar, Rebar secondRebar)
+        internal static void replaceConstraintToSurfaceIfPossible(Rebar firstRebar, Rebar secondRebar)
         {
             if (firstRebar == null || secondRebar == null) {
                 return;
@@ -1985,17 +1983,17 @@ namespace RebarSplice.Utils
 
             int firstRebarEndSplice = -1;
             int secondRebarEndSplice = -1;
-            RebarSpliceGeometry spliceGeometr = null;
+            RebarSpliceGeometry spliceGeometry = null;
             for (int i = 0; i < 2; i++) {
                 RebarSplice rSplice = firstRebar.GetRebarSplice(i);
                 if (rSplice != null && rSplice.ConnectedRebarId == secondRebar.Id) {
                     firstRebarEndSplice = i;
                     secondRebarEndSplice = rSplice.ConnectedRebarEnd;
-                    spliceGeometr = rSplice.GetRebarSpliceGeometry();
+                    spliceGeometry = rSplice.GetRebarSpliceGeometry();
                     break;
                 }
             }
-            if (firstRebarEndSplice == -1 || secondRebarEndSplice == -1 || spliceGeometr == null) {
+            if (firstRebarEndSplice == -1 || secondRebarEndSplice == -1 || spliceGeometry == null) {
                 return;
             }
 
@@ -2015,13 +2013,13 @@ namespace RebarSplice.Utils
             if (currentConstraint != null && currentConstraint.IsToSurface()) {
                 changedBar = firstRebar;
                 replaceConstraint = findAutomaticConstraintOrientedAsSplicePlane(firstRebar, firstBarHandle,
-                    Plane.CreateByNormalAndOrigin(spliceGeometr.SpliceNormal, spliceGeometr.SpliceOrigin));
+                    Plane.CreateByNormalAndOrigin(spliceGeometry.SpliceNormal, spliceGeometry.SpliceOrigin));
             } else {
                 RebarConstraint currentConstraintSecondCase = secondRebar.GetRebarConstraintsManager().GetCurrentConstraintOnHandle(secondBarHandle);
                 if (currentConstraintSecondCase != null && currentConstraintSecondCase.IsToSurface()) {
                     changedBar = secondRebar;
                     replaceConstraint = findAutomaticConstraintOrientedAsSplicePlane(secondRebar, secondBarHandle,
-                        Plane.CreateByNormalAndOrigin(spliceGeometr.SpliceNormal, spliceGeometr.SpliceOrigin));
+                        Plane.CreateByNormalAndOrigin(spliceGeometry.SpliceNormal, spliceGeometry.SpliceOrigin));
                 }
             }
 
@@ -2120,9 +2118,9 @@ namespace RebarSplice.Utils
                 connectedRebarInChain = barInChain;
                 barInChain = temp;
 
-                int tempHandle = indexInToChainEndBar;
+                int tempIndex = indexInToChainEndBar;
                 indexInToChainEndBar = indexInToChainStartBar;
-                indexInToChainStartBar = tempHandle;
+                indexInToChainStartBar = tempIndex;
 
                 RebarSplice tempSplice = connectedSplice;
                 connectedSplice = barSplice;
