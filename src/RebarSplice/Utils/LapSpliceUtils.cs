@@ -187,7 +187,7 @@ namespace RebarSplice.Utils
         var barAndSpliceInfoResult = SpliceUtils.computeBarAndSpliceInfo( rebar, spliceOptions.SpliceTypeId,
           splittedRebar1, splittedRebar2 );
 
-        if( !barAndSpliceInfoResult.HasValue || !barAndSpliceInfoResult.HasValue ||
+        if( !barAndSpliceInfoResult.HasValue ||
             !barAndSpliceInfoResult.Value.ValidateValues() )
         {
           subT.RollBack();

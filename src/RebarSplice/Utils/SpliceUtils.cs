@@ -1246,7 +1246,7 @@ namespace RebarSplice.Utils
                 terminations.TerminationRotationAngleAtStart = startBar.GetTerminationRotationAngle(startBarEnd);
                 terminations.TerminationRotationAngleAtEnd = endBar.GetTerminationRotationAngle(endBarEnd);
                 newRebar.GetShapeDrivenAccessor().SetRebarShapeFromCurves(startShape.RebarStyle, startShape.StirrupTieAttachment, unifiedCurves,
-                    startBar.GetShapeDrivenAccessor().Normal, terminations, (RebarShapeMultiplanarDefinition)null);
+                    startBar.GetShapeDrivenAccessor().Normal, terminations, null);
                 newRebar.GetShapeDrivenAccessor().UseRebarConstraintsToProduceVaryingBars =
                     startBar.GetShapeDrivenAccessor().UseRebarConstraintsToProduceVaryingBars || endBar.GetShapeDrivenAccessor().UseRebarConstraintsToProduceVaryingBars;
 
