@@ -507,11 +507,11 @@ namespace RebarSplice.Utils
         {
             /* Obtain first and second bar from pair in the splice. This also is done to know the end of the first bar and end
              * of the second rebar that will compose the splice */
-            Rebar rebarToSplit = null;
+            Rebar firstRebar = null;
             int firstBarConnectedEnd = -1;
             Rebar secondRebar = null;
             int secondBarConnectedEnd = -1;
-            getFirstAndSecondBarFromOriginalInfo(originalToSplitInfo, out rebarToSplit, out firstBarConnectedEnd, out secondRebar, out secondBarConnectedEnd);
+            getFirstAndSecondBarFromOriginalInfo(originalToSplitInfo, out firstRebar, out firstBarConnectedEnd, out secondRebar, out secondBarConnectedEnd);
 
             /* Creation of splice by applying SetConnectedRebarId from start and end parts. Checking the original connections and moving.
              * After the application of splice method, neighbor constraints are applied from the neighbor used by the original bar. */
@@ -531,8 +531,8 @@ namespace RebarSplice.Utils
             {
                 if (spliceChain.Count == 1) {
                     /* Lapping condition of original bar is preserved */
-                    arrangeRebar(rebarToSplit, secondRebar, BarAlternatingCondition.BarPlaneMovesUp);
-                    arrangeRebar(secondRebar, rebarToSplit, BarAlternatingCondition.OOPEMovesDown, true);
+                    arrangeRebar(firstRebar, secondRebar, BarAlternatingCondition.BarPlaneMovesUp);
+                    arrangeRebar(secondRebar, firstRebar, BarAlternatingCondition.OOPEMovesDown, true);
                     originalOOPMovesUp = true;
                 } else {
                     for (int index = 0; index < spliceChain.Count - 1; index++) {
@@ -572,8 +572,8 @@ namespace RebarSplice.Utils
                     if (!isSpliceChainShifting(originalRebar, false, spliceChain)) {
                         /* The rest of the chain alternates while the original does not. We do the same with the original to alternate as the rest */
                         originalOOPMovesUp = true;
-                        arrangeRebar(rebarToSplit, secondRebar, BarAlternatingCondition.BarPlaneMovesUp);
-                        arrangeRebar(secondRebar, rebarToSplit, BarAlternatingCondition.OOPEMovesDown, true);
+                        arrangeRebar(firstRebar, secondRebar, BarAlternatingCondition.BarPlaneMovesUp);
+                        arrangeRebar(secondRebar, firstRebar, BarAlternatingCondition.OOPEMovesDown, true);
                     } else {
                         /* The rest of the chain does not alternate just as the original bar. We modify the part of the previous chain that has not the original bar */
                         int indexOrigBar = spliceChain.IndexOf(originalRebar.Id);
@@ -595,7 +595,7 @@ namespace RebarSplice.Utils
                                         originalOOPMovesUp = !ReinfUtilitiesWrapper.IsSpliceDirectionParallelToDistributionPath(it);
                                     }
                                 }
-                                arrangeRebar(rebarToSplit, secondRebar,
+                                arrangeRebar(firstRebar, secondRebar,
                                         originalOOPMovesUp ? BarAlternatingCondition.OOPEMovesUp : BarAlternatingCondition.OOPEMovesDown);
                                 break;
                             }
@@ -613,7 +613,7 @@ namespace RebarSplice.Utils
              * Find in candidates for the first half, if a constrain for the end with the other rebar end exists, and do so
              * if possible.
              */
-            RebarConstraintsManager firstHalfCstManager = rebarToSplit.GetRebarConstraintsManager();
+            RebarConstraintsManager firstHalfCstManager = firstRebar.GetRebarConstraintsManager();
             IList<RebarConstrainedHandle> firstHalfHandles = firstHalfCstManager.GetAllHandles();                
             foreach (RebarConstrainedHandle firstHalfHandle in firstHalfHandles) {
                 if (firstHalfHandle.GetHandleType() == firstHalfHandleType) {
@@ -658,7 +658,7 @@ namespace RebarSplice.Utils
                             candidateConstraint.SetToBindHandleWithTarget(true);
                             if (sideOOPExtentConstraint) {
                                 XYZ vectConstraint = candidateConstraint.GetDirectionFromTargetToConstrainedHandle(true);
-                                XYZ vectRebarSplitted = rebarToSplit.GetShapeDrivenAccessor().GetDistributionPath().Direction;
+                                XYZ vectRebarSplitted = firstRebar.GetShapeDrivenAccessor().GetDistributionPath().Direction;
                                 double prodScal = vectConstraint.DotProduct(vectRebarSplitted);
                                 if (!originalOOPMovesUp) {
                                     prodScal *= -1;
@@ -673,8 +673,8 @@ namespace RebarSplice.Utils
                     }
                 }
                 else if (firstHalfHandle.GetHandleType() == RebarHandleType.Edge) {
-                    int edgeRebarToSplit = firstBarConnectedEnd == 0 ? 0 : (getNumSegments(rebarToSplit) - 1);
-                    if (firstHalfHandle.GetEdgeNumber() == edgeRebarToSplit) {
+                    int edgeFirstRebar = firstBarConnectedEnd == 0 ? 0 : (getNumSegments(firstRebar) - 1);
+                    if (firstHalfHandle.GetEdgeNumber() == edgeFirstRebar) {
                         int candidateConstraintEdgeNum = secondBarConnectedEnd == 1 ? getNumSegments(secondRebar) - 1 : 0;
                         IList<RebarConstraint> candidateConstraintsForHandle = firstHalfCstManager.GetConstraintCandidatesForHandle(
                             firstHalfHandle, secondRebar.Id);
@@ -697,15 +697,15 @@ namespace RebarSplice.Utils
             /* Second half */
             bool secondOOPMovesUp = RebarSpliceTypeUtils.GetShiftOption(
                 originalRebar.Document, spliceOptions.SpliceTypeId) == RebarSpliceShiftOption.ShiftBars ? originalOOPMovesUp : !originalOOPMovesUp;
-            ReinfUtilitiesWrapper.SetSpliceInfo(rebarToSplit, secondRebar.Id, firstBarConnectedEnd, originalOOPMovesUp, spliceOptions.SpliceTypeId,
+            ReinfUtilitiesWrapper.SetSpliceInfo(firstRebar, secondRebar.Id, firstBarConnectedEnd, originalOOPMovesUp, spliceOptions.SpliceTypeId,
                 spliceOptions.SplicePosition);
-            ReinfUtilitiesWrapper.SetSpliceInfo(secondRebar, rebarToSplit.Id, secondBarConnectedEnd, secondOOPMovesUp, spliceOptions.SpliceTypeId,
+            ReinfUtilitiesWrapper.SetSpliceInfo(secondRebar, firstRebar.Id, secondBarConnectedEnd, secondOOPMovesUp, spliceOptions.SpliceTypeId,
                 spliceOptions.SplicePosition);
 
             /* Fix splice relationship with neighbors. To do so, identify which part was connected to the original's bar neighbor */
-            fixSplicingToNeighbor(originalRebar, 0, rebarToSplit.Id == originalToSplitInfo.m_barAtStart ? rebarToSplit : secondRebar, originalToSplitInfo.m_barEndAtStart,
-                rebarToSplit.Id == originalToSplitInfo.m_barAtStart ? originalOOPMovesUp : secondOOPMovesUp);
-            fixSplicingToNeighbor(originalRebar, 1, secondRebar.Id == originalToSplitInfo.m_barAtEnd ? secondRebar : rebarToSplit, originalToSplitInfo.m_barEndAtEnd,
+            fixSplicingToNeighbor(originalRebar, 0, firstRebar.Id == originalToSplitInfo.m_barAtStart ? firstRebar : secondRebar, originalToSplitInfo.m_barEndAtStart,
+                firstRebar.Id == originalToSplitInfo.m_barAtStart ? originalOOPMovesUp : secondOOPMovesUp);
+            fixSplicingToNeighbor(originalRebar, 1, secondRebar.Id == originalToSplitInfo.m_barAtEnd ? secondRebar : firstRebar, originalToSplitInfo.m_barEndAtEnd,
                 secondRebar.Id == originalToSplitInfo.m_barAtEnd ? secondOOPMovesUp : originalOOPMovesUp);
 
             /* Fix the splices of the original chain at the second part in this new chain */
@@ -789,7 +789,7 @@ namespace RebarSplice.Utils
                     /*
                      * Additional constraints are performed, so bars lose their orientation.
                      */
-                    rebarToSplit.GetShapeDrivenAccessor().UseRebarConstraintsToProduceVaryingBars = true;
+                    firstRebar.GetShapeDrivenAccessor().UseRebarConstraintsToProduceVaryingBars = true;
                     secondRebar.GetShapeDrivenAccessor().UseRebarConstraintsToProduceVaryingBars = true;
                 }
 
@@ -841,20 +841,20 @@ namespace RebarSplice.Utils
         /// <summary>
         /// Checks whether any pair of bars in the splice chain is not shifted, either by geometry or by the splice type options.
         /// </summary>
-        /// <param name="rebarToSplit">Bar of the chain.</param>
+        /// <param name="barInChain">Bar of the chain.</param>
         /// <param name="determineGeometrically">True to check the positions of the bars instead of the splice types.</param>
-        /// <param name="chain">Chain of splices. If null, it's computed from rebarToSplit.</param>
-        private static bool isSpliceChainShifting(Rebar rebarToSplit, bool determineGeometrically, IList<ElementId> chain)
+        /// <param name="chain">Chain of splices. If null, it's computed from barInChain.</param>
+        private static bool isSpliceChainShifting(Rebar barInChain, bool determineGeometrically, IList<ElementId> chain)
         {
-            IList<ElementId> spliceChain = chain == null ? generateChainOfSplices(rebarToSplit) : chain;
+            IList<ElementId> spliceChain = chain == null ? generateChainOfSplices(barInChain) : chain;
             for (int index = 0; index < spliceChain.Count - 1; index++) {
-                Rebar currentBar = rebarToSplit.Document.GetElement(spliceChain[index]) as Rebar;
+                Rebar currentBar = barInChain.Document.GetElement(spliceChain[index]) as Rebar;
                 if (currentBar == null) {
                     continue;
                 }
                 ElementId nextBarId = spliceChain[index + 1];
                 if (determineGeometrically) {
-                    Rebar nextBar = rebarToSplit.Document.GetElement(nextBarId) as Rebar;
+                    Rebar nextBar = barInChain.Document.GetElement(nextBarId) as Rebar;
                     if (nextBar != null) {
                         XYZ currentBarStart = currentBar.GetCenterlineCurves(false, true, true, MultiplanarOption.IncludeOnlyPlanarCurves, 0)[0].GetEndPoint(0);
                         XYZ nextBarStart = nextBar.GetCenterlineCurves(false, true, true, MultiplanarOption.IncludeOnlyPlanarCurves, 0)[0].GetEndPoint(0);
@@ -869,7 +869,7 @@ namespace RebarSplice.Utils
                 } else {
                     for (int end = 0; end < 2; end++) {
                         RebarSplice splice = currentBar.GetRebarSplice(end);
-                        if (splice != null && RebarSpliceTypeUtils.GetShiftOption(rebarToSplit.Document, splice.SpliceTypeId) != RebarSpliceShiftOption.ShiftBars &&
+                        if (splice != null && RebarSpliceTypeUtils.GetShiftOption(barInChain.Document, splice.SpliceTypeId) != RebarSpliceShiftOption.ShiftBars &&
                             splice.ConnectedRebarId == nextBarId) {
                             return true;
                         }
